@@ -12,7 +12,7 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace ValroTor
 {
-    internal class MainWindow : Window
+    internal partial class MainWindow : Window
     {
         private readonly LauncherApplication _application;
         private readonly LauncherViewModel _viewModel = new();
@@ -30,6 +30,8 @@ namespace ValroTor
         {
             _application = application;
             DataContext = _viewModel;
+            Resources["FramedContentTemplate"] = CreateFramedContentTemplate();
+            Resources["BulletItemTemplate"] = CreateBulletItemTemplate();
 
             InitializeComponent();
 
@@ -156,13 +158,13 @@ namespace ValroTor
             try
             {
                 var launcherResult = await _application.CheckLauncherUpdateAsync(_lifetimeCancellation.Token);
-                if (launcherResult.Outcome is LanvaRel.Patching.LauncherUpdateOutcome.UpToDate or LanvaRel.Patching.LauncherUpdateOutcome.SkippedNonWindows)
+                if (launcherResult.Outcome is LanvaRel.Patching.LauncherUpdateOutcome.NoUpdate or LanvaRel.Patching.LauncherUpdateOutcome.Disabled)
                 {
                     await RunPatchAsync();
                     return;
                 }
 
-                if (launcherResult.Outcome != LanvaRel.Patching.LauncherUpdateOutcome.HelperStarted ||
+                if (launcherResult.Outcome != LanvaRel.Patching.LauncherUpdateOutcome.UpdatePrepared ||
                     launcherResult.Preparation == null)
                 {
                     throw new InvalidOperationException("Launcher güncelleme kontrolü geçersiz bir sonuç döndürdü.");

@@ -310,7 +310,7 @@ public sealed class LauncherUpdateApplier
             LauncherUpdateSecurity.DeleteFileChecked(workspace, preparation.StagedExecutablePath);
     }
 
-    private static void ValidateReplay(
+    internal static void ValidateReplay(
         InstalledLauncherUpdateState? state,
         LauncherUpdatePreparation preparation)
     {

@@ -123,7 +123,7 @@ public static class PatchPathPolicy
         return combinedPath;
     }
 
-    internal static void EnsureNoReparsePoints(string root, string target, bool includeTarget)
+    internal static void EnsureNoReparsePoints(string root, string target, bool allowMissing)
     {
         string rootPath = Path.GetFullPath(root);
         string targetPath = Path.GetFullPath(target);
@@ -146,9 +146,9 @@ public static class PatchPathPolicy
             Path.AltDirectorySeparatorChar
         ]);
         string current = rootPath;
-        // With includeTarget false, the final segment is skipped; a target that does not exist yet
-        // can then be checked through its parents only.
-        int checkCount = includeTarget ? segments.Length : Math.Max(0, segments.Length - 1);
+        // With allowMissing true the target itself is checked too and may be missing, since a
+        // missing path passes; with false only its parents are checked.
+        int checkCount = allowMissing ? segments.Length : Math.Max(0, segments.Length - 1);
         for (int index = 0; index < checkCount; index++)
         {
             current = Path.Combine(current, segments[index]);

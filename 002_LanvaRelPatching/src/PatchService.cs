@@ -644,7 +644,7 @@ public sealed class PatchService : IDisposable
             totalBytes));
     }
 
-    private static bool IsLowerHexSha256(string? value)
+    internal static bool IsLowerHexSha256(string? value)
     {
         return value is { Length: 64 } && value.All(character => character is >= '0' and <= '9' or >= 'a' and <= 'f');
     }
@@ -863,7 +863,7 @@ public sealed class PatchService : IDisposable
         PatchPathPolicy.EnsureNoReparsePoints(destinationRoot, destinationPath, allowMissing: true);
     }
 
-    private static void DeleteFileChecked(string root, string path)
+    internal static void DeleteFileChecked(string root, string path)
     {
         PatchPathPolicy.EnsureNoReparsePoints(root, path, allowMissing: true);
         // A missing file counts as already deleted, so repeated cleanup after a crash does not
