@@ -20,6 +20,7 @@ internal sealed class LauncherViewModel : INotifyPropertyChanged
     private bool _canRetry;
     private bool _isPatchReady;
     private bool _isLaunching;
+    private bool _isPatchRunning;
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -47,6 +48,7 @@ internal sealed class LauncherViewModel : INotifyPropertyChanged
 
     public void BeginPatch()
     {
+        _isPatchRunning = true;
         ProgressPercent = 0;
         ShowStatus("Oyun dosyaları kontrol ediliyor…", string.Empty, indeterminate: true);
     }
@@ -54,6 +56,9 @@ internal sealed class LauncherViewModel : INotifyPropertyChanged
     public void UpdatePatchProgress(PatchProgress progress, TimeSpan elapsed)
     {
         ArgumentNullException.ThrowIfNull(progress);
+        // Progress<T> posts its reports, so one can arrive after the run has already ended.
+        if (!_isPatchRunning)
+            return;
         if (progress.Release is { } release)
             ShowRelease(release);
 
@@ -79,6 +84,7 @@ internal sealed class LauncherViewModel : INotifyPropertyChanged
     public void SetPatchSucceeded(PatchExecutionResult result)
     {
         ArgumentNullException.ThrowIfNull(result);
+        _isPatchRunning = false;
         if (result.Release is { } release)
             ShowRelease(release);
 
@@ -96,6 +102,7 @@ internal sealed class LauncherViewModel : INotifyPropertyChanged
 
     public void SetPatchFailure(string message)
     {
+        _isPatchRunning = false;
         SetPlayState(patchReady: false, launching: false);
         ShowFailure("Güncelleme başarısız oldu.", message);
     }

@@ -101,10 +101,13 @@ public sealed class LauncherUpdateService : IDisposable
         if (currentHash.Equals(payload.Sha256, StringComparison.Ordinal))
             return new LauncherUpdateCheckResult(LauncherUpdateOutcome.NoUpdate, release, Preparation: null);
 
-        string stagingDirectory = Path.GetDirectoryName(stagedPath)!;
-        LauncherUpdateSecurity.EnsurePathUnderRoot(workspace, stagingDirectory, allowMissing: true);
-        Directory.CreateDirectory(stagingDirectory);
-        LauncherUpdateSecurity.EnsurePathUnderRoot(workspace, stagingDirectory, allowMissing: true);
+        // The applier moves the old executable into the backup folder, so both folders are made here.
+        foreach (string directory in new[] { stagedPath, preparation.BackupExecutablePath }.Select(Path.GetDirectoryName))
+        {
+            LauncherUpdateSecurity.EnsurePathUnderRoot(workspace, directory!, allowMissing: true);
+            Directory.CreateDirectory(directory!);
+            LauncherUpdateSecurity.EnsurePathUnderRoot(workspace, directory!, allowMissing: true);
+        }
         // A file left by an earlier, interrupted check is downloaded again rather than trusted.
         LauncherUpdateSecurity.DeleteFileChecked(workspace, stagedPath);
         await _transport.DownloadToFileAsync(executableUri, stagedPath, payload.Size, cancellationToken)
