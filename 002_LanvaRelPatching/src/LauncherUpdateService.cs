@@ -102,11 +102,11 @@ public sealed class LauncherUpdateService : IDisposable
             return new LauncherUpdateCheckResult(LauncherUpdateOutcome.NoUpdate, release, Preparation: null);
 
         // The applier moves the old executable into the backup folder, so both folders are made here.
-        foreach (string directory in new[] { stagedPath, preparation.BackupExecutablePath }.Select(Path.GetDirectoryName))
+        foreach (string directory in new[] { stagedPath, preparation.BackupExecutablePath }.Select(path => Path.GetDirectoryName(path)!))
         {
-            LauncherUpdateSecurity.EnsurePathUnderRoot(workspace, directory!, allowMissing: true);
-            Directory.CreateDirectory(directory!);
-            LauncherUpdateSecurity.EnsurePathUnderRoot(workspace, directory!, allowMissing: true);
+            LauncherUpdateSecurity.EnsurePathUnderRoot(workspace, directory, allowMissing: true);
+            Directory.CreateDirectory(directory);
+            LauncherUpdateSecurity.EnsurePathUnderRoot(workspace, directory, allowMissing: true);
         }
         // A file left by an earlier, interrupted check is downloaded again rather than trusted.
         LauncherUpdateSecurity.DeleteFileChecked(workspace, stagedPath);
