@@ -73,8 +73,10 @@ public sealed class SystemLauncherUpdatePlatform : ILauncherUpdatePlatform
         foreach (string argument in arguments)
             startInfo.ArgumentList.Add(argument);
 
-        // Process.Start returning null is treated as a failure so the applier can roll back.
-        if (Process.Start(startInfo) is null)
+        // Process.Start returning null is treated as a failure so the applier can roll back; the
+        // handle is released at once, which leaves the started launcher running.
+        using Process? process = Process.Start(startInfo);
+        if (process is null)
             throw new InvalidOperationException("Güncellenmiş launcher işlemi başlatılamadı.");
     }
 }
