@@ -40,7 +40,7 @@ www="$run/www"
 rm -rf "$game" "$www"
 # Single-file, so the launcher counts as packaged; Wine 8 loads such a bundle only when compressed.
 single_file=(-c Release -r win-x64 --self-contained -p:PublishSingleFile=true -p:EnableCompressionInSingleFile=true)
-dotnet publish 001_ValroTor/ValroTor.csproj "${single_file[@]}" -o "$game"
+dotnet publish ValroTor/ValroTor.csproj "${single_file[@]}" -o "$game"
 dotnet publish stubs/S4Client/S4Client.csproj "${single_file[@]}" -o "$run/s4client"
 cp "$run/s4client/S4Client.exe" "$game/"
 dotnet build stubs/LanvaRelBackend/LanvaRelBackend.csproj -c Release -o "$run/backend"
