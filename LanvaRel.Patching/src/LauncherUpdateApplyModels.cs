@@ -1,7 +1,3 @@
-using System.Runtime.Versioning;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-
 namespace LanvaRel.Patching;
 
 /// <summary>
