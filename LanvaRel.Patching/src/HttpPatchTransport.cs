@@ -137,7 +137,7 @@ public sealed class HttpPatchTransport : IPatchTransport
         if (code is >= 300 and < 400)
             throw new PatchSecurityException("Patch sunucusu yönlendirme döndürdü; yönlendirmeler kabul edilmez.");
         if (!response.IsSuccessStatusCode)
-            throw new HttpRequestException($"Patch sunucusu {(int)response.StatusCode} durum kodu döndürdü.");
+            throw new HttpRequestException($"Patch sunucusu {code} durum kodu döndürdü.");
     }
 
     private static async Task CopyBoundedAsync(Stream source, Stream destination, long maximumBytes, CancellationToken cancellationToken)

@@ -209,9 +209,9 @@ public sealed class LauncherUpdateApplier
         {
             throw new PatchSecurityException("Launcher güncelleme hazırlık özeti geçersiz.");
         }
-        // The size must be from 1 byte to 268435456 bytes, which is 256 MiB.
+        // The size must be from 1 byte to MaximumAllowedExecutableBytes, which is 256 MiB.
         if (preparation.ExecutableSize < 1
-            || preparation.ExecutableSize > 268435456L)
+            || preparation.ExecutableSize > LauncherUpdateOptions.MaximumAllowedExecutableBytes)
         {
             throw new PatchSecurityException("Launcher güncelleme hazırlık boyutu geçersiz.");
         }
@@ -220,7 +220,7 @@ public sealed class LauncherUpdateApplier
             throw new PatchSecurityException("Launcher güncelleme hazırlığı aynı eski ve yeni özeti içeremez.");
         }
 
-        const string executableName = "ValroTor.exe";
+        const string executableName = LauncherUpdateOptions.RequiredLauncherExecutableName;
         string expectedTarget = Path.Combine(installRoot, executableName);
         // The reservation ties the folders to one release, e.g. sequence 7 with a payload hash
         // starting "ab12…" gives "7-" followed by the first 16 hex characters.
